@@ -38,6 +38,7 @@ namespace HTTP
 		/// <param name="CodePage"></param>
 		public WebRequest(string URL, int CodePage) 
 			{ 
+				Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 				e = Encoding.GetEncoding(CodePage);
 
 				this.req = (HttpWebRequest)System.Net.WebRequest.Create(URL);
@@ -135,6 +136,7 @@ namespace HTTP
 				HttpWebResponse resp = null;
 
 				try{
+					this.req.Proxy = GlobalProxySelection.Select;
 
 					if (this.streamRequested != null)
 					{

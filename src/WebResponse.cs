@@ -29,6 +29,7 @@ namespace HTTP
 
 		public WebResponse(int CodePage) 
 			{ 
+				Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 				encoding = Encoding.GetEncoding(CodePage);
 
 				this.eventObject = new object[] {this, "Stream"};
