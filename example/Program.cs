@@ -31,7 +31,7 @@ namespace HTTP.Example
 						res.Stream += (sender, e) => done.Set();
 						res.GetAsyncStream(args[1]);
 						if (done.WaitOne(60000))
-							Console.WriteLine("Downloaded bytes: " + res.DownloadedBytes);
+							Console.WriteLine(res.ErrorMessage == "" ? "Downloaded bytes: " + res.DownloadedBytes : res.ErrorMessage);
 						else
 							Console.WriteLine("Download failed");
 					}

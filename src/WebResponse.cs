@@ -20,6 +20,11 @@ namespace HTTP
 		private HttpWebResponse res = null;
 
 		public string AsyncString = "";
+
+		/// <summary>
+		/// A string containing info about errors of the last GetAsyncString or GetAsyncStream, empty when it succeeded
+		/// </summary>
+		public string ErrorMessage = "";
 		private string file = "";
 
 		private object[] eventObject;
@@ -63,13 +68,17 @@ namespace HTTP
 
 		private void StartThreadGetStream()
 			{
+				System.IO.Stream sRead = null;
+				FileStream fs = null;
+				this.ErrorMessage = "";
+
 				try
 				{
-					System.IO.Stream sRead = this.res.GetResponseStream();
+					sRead = this.res.GetResponseStream();
 				
 					File.Delete(file);
 
-					FileStream fs = new FileStream(this.file, FileMode.Create, FileAccess.ReadWrite);
+					fs = new FileStream(this.file, FileMode.Create, FileAccess.ReadWrite);
 			
 					byte[] buf = new byte[8192];
 					int n = sRead.Read(buf, 0, 8192);
@@ -88,11 +97,22 @@ namespace HTTP
 					fs.Seek(0, SeekOrigin.Begin);
 
 					fs.Close();
-			
+				} 
+				catch (Exception ex)
+				{
+					this.ErrorMessage = ex.Message;
+				}
+				finally
+				{
+					if (fs != null) fs.Close();
+					if (sRead != null) sRead.Close();
+				}
+
+				try
+				{
 					if (this.Stream != null)
 						if (CancelStream == false) this.Stream(this.eventObject, null);
-
-				} 
+				}
 				catch {}
 			}
 		
@@ -109,7 +129,7 @@ namespace HTTP
 
 
 		/// <summary>
-		/// Gets the response string asynchronously. When the function gets the string, fires the Stream event. The string response is saved in the AsyncString variable
+		/// Gets the response string asynchronously. When the function gets the string or fails, fires the Stream event. The string response is saved in the AsyncString variable, an error in ErrorMessage
 		/// </summary>
 		public void GetAsyncString()
 			{
@@ -119,17 +139,24 @@ namespace HTTP
 
 		private void StartThreadGetString()
 			{
+				this.ErrorMessage = "";
+
 				try 
 				{
 					this.AsyncString = this.GetString();
+				}
+				catch (Exception ex)
+				{
+					this.AsyncString = "";
+					this.ErrorMessage = ex.Message;
+				}
+
+				try
+				{
 					if (this.Stream != null)
 						if (CancelStream == false) this.Stream(this.eventObject, null);
 				}
-				catch
-				{
-					this.AsyncString = "";
-				}
-				
+				catch {}
 			}
 
 

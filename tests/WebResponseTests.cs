@@ -43,6 +43,30 @@ namespace HTTP.Tests
 			}
 
 		[Fact]
+		public void DroppedDownloadFiresStreamWithErrorAndFreesFile()
+			{
+				string file = Path.GetTempFileName();
+				ManualResetEvent fired = new ManualResetEvent(false);
+				using (Server s = new Server(c => { c.Response.ContentLength64 = 100000; c.Response.OutputStream.Write(new byte[1000], 0, 1000); c.Response.Abort(); }))
+				{
+					WebResponse w = new WebResponse();
+					w.Value = new WebRequest(s.Url).GetResponse();
+					w.Stream += (sender, e) => fired.Set();
+					w.GetAsyncStream(file);
+					Assert.True(fired.WaitOne(5000));
+					Assert.NotEqual("", w.ErrorMessage);
+					new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+
+					fired.Reset();
+					w.Value = new WebRequest(s.Url).GetResponse();
+					w.GetAsyncString();
+					Assert.True(fired.WaitOne(5000));
+					Assert.NotEqual("", w.ErrorMessage);
+				}
+				File.Delete(file);
+			}
+
+		[Fact]
 		public void CodePageDecodesWindowsText()
 			{
 				using (Server s = new Server(c => Server.Write(c, new byte[] { 0x63, 0x61, 0x66, 0xE9, 0x20, 0x80 })))
