@@ -13,7 +13,7 @@ namespace HTTP
 		/// </summary>
 		public event EventHandler Response;
 
-		private Encoding e = null;
+		private Encoding encoding = null;
 		private HttpWebRequest req = null;
 		private int responseCode = 0;
 		private string errorMessage = "";
@@ -39,7 +39,7 @@ namespace HTTP
 		public WebRequest(string URL, int CodePage) 
 			{ 
 				Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-				e = Encoding.GetEncoding(CodePage);
+				encoding = Encoding.GetEncoding(CodePage);
 
 				this.req = (HttpWebRequest)System.Net.WebRequest.Create(URL);
 
