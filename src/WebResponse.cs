@@ -81,7 +81,7 @@ namespace HTTP
 					fs = new FileStream(this.file, FileMode.Create, FileAccess.ReadWrite);
 			
 					byte[] buf = new byte[8192];
-					int n = sRead.Read(buf, 0, 8192);
+					int n = sRead.Read(buf, 0, buf.Length);
 		
 					CancelStream = false;
 					DownloadedBytes = 0;
@@ -91,7 +91,7 @@ namespace HTTP
 			
 						fs.Write(buf,0,n);
 						DownloadedBytes += n;
-						n = sRead.Read(buf, 0, 8192);
+						n = sRead.Read(buf, 0, buf.Length);
 					}
 
 					fs.Seek(0, SeekOrigin.Begin);
