@@ -191,7 +191,7 @@ namespace HTTP
 		/// </summary>
 		/// <param name="Host">Server address</param>
 		/// <param name="PortNumber">Port number of the proxy server</param>
-		/// <param name="BypassOnLocal">true: relaxes use of proxy server in local adresseson proxy server</param>
+		/// <param name="BypassOnLocal">true: relaxes use of proxy server in local addresses</param>
 		public void SetProxy(string Host, int PortNumber, bool BypassOnLocal)
 			{
 				WebProxy p = new WebProxy(Host, PortNumber);
@@ -205,7 +205,7 @@ namespace HTTP
 		/// </summary>
 		/// <param name="Host">Server address</param>
 		/// <param name="PortNumber">Port number of the proxy server</param>
-		/// <param name="BypassOnLocal">true: relaxes use of proxy server in local addressesserver</param>
+		/// <param name="BypassOnLocal">true: relaxes use of proxy server in local addresses</param>
 		/// <param name="Username"></param>
 		/// <param name="Password"></param>
 		public void SetProxy2(string Host, int PortNumber, bool BypassOnLocal, string Username, string Password)
